@@ -112,7 +112,7 @@ public class NativeGCMTests
 	}
 
 	[Fact]
-	public void PostDeviceRegistrationIdPostsTheIdToTheServer()
+	public async Task PostDeviceRegistrationIdPostsTheIdToTheServer()
 	{
 		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
 		probe.Start();
@@ -133,7 +133,7 @@ public class NativeGCMTests
 		events.Clear();
 		NativeGCMAndroid.Instance().PostDeviceRegistrationId();
 		Assert.Equal(new[]{ "OnDeviceRegistrationIdPosted(" + registrationId + ", stored)" }, events);
-		Assert.Equal("regId=" + registrationId, received.Result);
+		Assert.Equal("regId=" + registrationId, await received);
 
 		server.Close();
 		events.Clear();
