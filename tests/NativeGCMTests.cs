@@ -103,8 +103,8 @@ public class NativeGCMTests
 	{
 		Start(new[]{ "s1" }, true);
 		events.Clear();
-		NativeGCMAndroid.Instance().SendMessageToCloud("s1", "m1", 60, new Dictionary<string,string>{ { "a", "1" }, { "b", "x y" } });
-		Assert.Contains(", a=1&b=x%20y" + Environment.NewLine, log.ToString());
+		NativeGCMAndroid.Instance().SendMessageToCloud("s1", "m1", 60, new Dictionary<string,string>{ { "a", "1" }, { "b", "x y" }, { "c&d", "e=f" } });
+		Assert.Contains(", a=1&b=x%20y&c%26d=e%3Df" + Environment.NewLine, log.ToString());
 
 		NativeGCMAndroid.Instance().UnregisterDevice();
 		NativeGCMAndroid.Instance().SendMessageToCloud("s1", "m2", 60, null);

@@ -144,8 +144,8 @@ public class NativeGCMAndroid {
 					if(k != null) {
 						string v = parameters[k];
 						if(v != null) {
-							k = Uri.EscapeUriString(k);
-							v = Uri.EscapeUriString(v);
+							k = Uri.EscapeDataString(k);
+							v = Uri.EscapeDataString(v);
 							
 							param += (k + "=" + v);
 							if(i < parameterKeys.Count-1) {
