@@ -72,17 +72,17 @@ static class Program
 		return pairs;
 	}
 
-	static void Run(string[] w, string line)
+	static void Run(string[] words, string line)
 	{
 		GameObject agent = GameObject.Find("NativeGCMAgent");
-		switch (w.Length == 0 ? "" : w[0])
+		switch (words.Length == 0 ? "" : words[0])
 		{
 		case "agent":
 			GameObject go = new GameObject("agent");
 			NativeGCMAgent settings = go.AddComponent<NativeGCMAgent>();
-			settings.senderIds = w[1] == "-" ? new string[]{} : w[1].Split(',');
-			settings.autoRegisterDevice = bool.Parse(w[2]);
-			settings.serverReceiveDeviceRegIdURL = w.Length > 3 ? w[3] : "";
+			settings.senderIds = words[1] == "-" ? new string[]{} : words[1].Split(',');
+			settings.autoRegisterDevice = bool.Parse(words[2]);
+			settings.serverReceiveDeviceRegIdURL = words.Length > 3 ? words[3] : "";
 			Console.WriteLine(GameObject.Find("NativeGCMAgent") == go ? "agent kept as NativeGCMAgent" : "a second agent: destroyed");
 			NativeGCMAndroid.Instance().SetNativeHelper(plugin);
 			break;
@@ -96,13 +96,13 @@ static class Program
 			NativeGCMAndroid.Instance().PostDeviceRegistrationId();
 			break;
 		case "send":
-			NativeGCMAndroid.Instance().SendMessageToCloud(w[1], w[2], long.Parse(w[3]), Pairs(w.Skip(4)));
+			NativeGCMAndroid.Instance().SendMessageToCloud(words[1], words[2], long.Parse(words[3]), Pairs(words.Skip(4)));
 			break;
 		case "push":
 			plugin.Push(Pairs(line.Trim().Split(' ', 2)[1].Split('&')));
 			break;
 		case "focus":
-			bool isFocused = bool.Parse(w[1]);
+			bool isFocused = bool.Parse(words[1]);
 			agent?.SendMessage("OnApplicationFocus", isFocused);
 			break;
 		case "back":
@@ -116,28 +116,28 @@ static class Program
 			Console.WriteLine("scene loaded; NativeGCMAgent " + (GameObject.Find("NativeGCMAgent") != null ? "kept" : "gone"));
 			break;
 		case "zone":
-			GameObject zone = new GameObject(w[1]);
+			GameObject zone = new GameObject(words[1]);
 			zone.AddComponent<Collider>();
 			TriggerInterface trigger = zone.AddComponent<TriggerInterface>();
-			trigger.triggerName = w.Length > 2 ? w[2] : "";
+			trigger.triggerName = words.Length > 2 ? words[2] : "";
 			zone.SendMessage("Start");
 			GameObject shot = new GameObject(trigger.triggerName);
 			shot.transform.parent = Scripts.interfaceScript.gameObject.transform;
 			shot.SetActive(false);
-			zones[w[1]] = zone;
+			zones[words[1]] = zone;
 			break;
 		case "drive":
-			if (w[1] != "on" && w[1] != "off")
+			if (words[1] != "on" && words[1] != "off")
 				throw new FormatException();
-			Scripts.hammer.vehicleData.isInVehicle = w[1] == "on";
+			Scripts.hammer.vehicleData.isInVehicle = words[1] == "on";
 			Scripts.hammer.vehicleData.vehicle = vehicle;
 			break;
 		case "enter":
-			GameObject entered = zones[w[1]];
-			entered.SendMessage("OnTriggerEnter", colliders[w[2]]);
+			GameObject entered = zones[words[1]];
+			entered.SendMessage("OnTriggerEnter", colliders[words[2]]);
 			string name = entered.GetComponent<TriggerInterface>().triggerName;
 			Transform cinematic = Scripts.interfaceScript.gameObject.transform.Find(name);
-			Console.WriteLine("shot " + name + (cinematic.gameObject.activeSelf ? " shown" : " hidden") + "; zone " + w[1] + (entered.activeSelf ? " active" : " inactive"));
+			Console.WriteLine("shot " + name + (cinematic.gameObject.activeSelf ? " shown" : " hidden") + "; zone " + words[1] + (entered.activeSelf ? " active" : " inactive"));
 			break;
 		default:
 			Console.WriteLine(Usage);
